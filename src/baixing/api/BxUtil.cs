@@ -1,0 +1,137 @@
+/*
+ * Static helpers for the API client: a random hyphenated identifier, an MD5 hex digest, JSON
+ * serialisation of argument dictionaries, and a file type lookup keyed by a file's first two
+ * bytes.
+ */
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Security.Cryptography;
+using System.IO;
+using Newtonsoft;
+using Newtonsoft.Json;
+
+namespace baixing.api
+{
+    public class BxUtil
+    {
+        /// <summary>
+        /// 生成UUID
+        /// </summary>
+        public static string GetUUID()
+        {
+            // Seeds Random from the clock as millisecond + minute × 1000 + hour × 10000; e.g.
+            // 10:05:00.123 gives 123 + 5000 + 100000 = 105123. It then writes 8-4-4-4-12 hex
+            // characters joined by hyphens, 36 characters in all. r.Next(0, 15) returns 0 to 14,
+            // so each character is a digit from 0 to e.
+            StringBuilder sb = new StringBuilder();
+            int nd = DateTime.Now.Millisecond;
+            nd += DateTime.Now.Minute * 1000;
+            nd += DateTime.Now.Hour * 10000;
+            Random r = new Random(Convert.ToInt32(nd));
+            int[] arrInt = new int[] { 8, 4, 4, 4, 12 };
+            for (int i = 0; i < 5; i++)
+            {
+                //每段个字符串
+                StringBuilder sb1 = new StringBuilder();
+                for (int j = 1; j <= arrInt[i]; j++)
+                {
+                    sb1.Append(Convert.ToString(r.Next(0, 15), 16));
+                }
+                if (i > 0)
+                {
+                    sb.Append("-");
+                }
+                sb.Append(sb1);
+            }
+            return sb.ToString();
+        }
+
+        /**
+        * 生成md5加校验
+        */
+        public static string GetMD5(string myString)
+        {
+            // Hashes the UTF-8 bytes and writes each of the 16 result bytes as two lowercase hex
+            // digits, padding values below 16 with a zero (0x0a becomes 0a), for 32 characters.
+            MD5 md5 = new MD5CryptoServiceProvider();
+            byte[] fromData = Encoding.UTF8.GetBytes(myString);
+            byte[] targetData = md5.ComputeHash(fromData);
+            string byte2String = null;
+
+            for (int i = 0; i < targetData.Length; i++)
+            {
+                if (targetData[i] < 16)
+                    byte2String += "0";
+                byte2String += targetData[i].ToString("x");
+            }
+
+            return byte2String;
+        }
+
+        public static string Dictionary2Json(Dictionary<string, object> data)
+        {
+            return JavaScriptConvert.SerializeObject(data);
+        }
+
+        /// <summary>
+        /// Identical to Dictionary2Json: both use JavaScriptConvert.SerializeObject.
+        /// </summary>
+        public static string Dictionary2JsonFormat(Dictionary<string, object> data)
+        {
+            return JavaScriptConvert.SerializeObject(data);
+        }
+
+        /// <summary>
+        /// Joins the decimal values of the first two bytes with no separator (bytes 1 and 2 give
+        /// 12) and looks that key up in m_FileType. A key not in the table throws
+        /// KeyNotFoundException. A file shorter than two bytes leaves a partial key, and the read
+        /// error is only written to the console.
+        /// </summary>
+        public static string CheckTrueFileName(string path)
+        {
+            Dictionary<string, string> m_FileType = new Dictionary<string, string>();
+            m_FileType.Add("255216", "JPG");
+            m_FileType.Add("7173", "GIF");
+            m_FileType.Add("6677", "BMP");
+            m_FileType.Add("13780", "PNG");
+            m_FileType.Add("8297", "RAR");
+            m_FileType.Add("8075", "ZIP");
+            m_FileType.Add("6063", "XML");
+            m_FileType.Add("6033", "HTML");
+            m_FileType.Add("239187", "ASPX");
+            m_FileType.Add("117115", "CS");
+            m_FileType.Add("119105", "JS");
+            m_FileType.Add("210187", "TXT");
+            m_FileType.Add("64101", "BAT");
+            m_FileType.Add("10056", "BTSEED");
+            m_FileType.Add("5666", "PSD");
+            m_FileType.Add("3780", "PDF");
+            m_FileType.Add("7384", "CHM");
+            m_FileType.Add("70105", "LOG");
+            m_FileType.Add("8269", "REG");
+            m_FileType.Add("6395", "HLP");
+
+            // The file is opened read-only, and both reader and stream are closed before the
+            // lookup.
+            FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read);
+            BinaryReader r = new BinaryReader(fs);
+            string fileclass = " ";
+            try
+            {
+                byte buffer;
+                buffer = r.ReadByte();
+                fileclass = buffer.ToString();
+                buffer = r.ReadByte();
+                fileclass += buffer.ToString();
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+            }
+            r.Close();
+            fs.Close();
+            return m_FileType[fileclass];
+        }
+    }
+}
