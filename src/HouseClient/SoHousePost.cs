@@ -6,7 +6,6 @@
  * built. GetErrorMessage turns failures into readable text for both login and posting, and results
  * go back to the base through LoginCallback, ItemPostStop or PostNext.
  */
-using HouseClient.Properties;
 using Openlab.Utils;
 using Openlab.Utils.Html;
 using System;

@@ -71,15 +71,15 @@ namespace baixing.api
 
         public static string Dictionary2Json(Dictionary<string, object> data)
         {
-            return JavaScriptConvert.SerializeObject(data);
+            return JsonConvert.SerializeObject(data);
         }
 
         /// <summary>
-        /// Identical to Dictionary2Json: both use JavaScriptConvert.SerializeObject.
+        /// Identical to Dictionary2Json: both use JsonConvert.SerializeObject.
         /// </summary>
         public static string Dictionary2JsonFormat(Dictionary<string, object> data)
         {
-            return JavaScriptConvert.SerializeObject(data);
+            return JsonConvert.SerializeObject(data);
         }
 
         /// <summary>

@@ -59,7 +59,7 @@ namespace baixing.api
             BaixingAPI client = BaixingAPI.getInstance("");
             Dictionary<string, object> args = new Dictionary<string, object>(){ {"mobile", mobile} };
             string res = client.execute("User.sendMobileCode", BxUtil.Dictionary2Json(args), "");
-            return JavaScriptConvert.DeserializeObject(res);
+            return JsonConvert.DeserializeObject(res);
         }
 
         public static object auth(string mobile, string code)
@@ -67,14 +67,14 @@ namespace baixing.api
             BaixingAPI client = BaixingAPI.getInstance("");
             Dictionary<string, object> args = new Dictionary<string, object>() { { "mobile", mobile}, {"mobile_code" , code} };
             string res = client.execute("User.auth", BxUtil.Dictionary2Json(args), "");
-            return JavaScriptConvert.DeserializeObject(res);
+            return JsonConvert.DeserializeObject(res);
         }
 
         public object getCurrentUser()
         {
             BaixingAPI client = BaixingAPI.getInstance("");
             string res = client.execute("User.getCurrentUser", "", token);
-            return JavaScriptConvert.DeserializeObject(res);
+            return JsonConvert.DeserializeObject(res);
         }
 
         /// <summary>
@@ -93,10 +93,10 @@ namespace baixing.api
         public object getMyAds(int from = 0, int size = 30, int adStatus = 0)
         {
             BaixingAPI client = BaixingAPI.getInstance("");
-            Dictionary<string, object> args = new Dictionary<string, object>() { { "from", from }, { "code", size }, { "adStatus", adStatus } };
+            Dictionary<string, object> args = new Dictionary<string, object>() { { "from", from }, { "size", size }, { "adStatus", adStatus } };
             string json = BxUtil.Dictionary2Json(args);
             string res = client.execute("User.getMyAds", json, token);
-            return JavaScriptConvert.DeserializeObject(res);
+            return JsonConvert.DeserializeObject(res);
         }
     }
 }
