@@ -17,6 +17,7 @@ namespace HouseClient.Tests
     {
         public const string Code = "4321";
         private static readonly List<string> output = new List<string>();
+        private static readonly object starting = new object();
         private static Process process;
 
         public static string Root
@@ -34,7 +35,8 @@ namespace HouseClient.Tests
 
         public static void Start()
         {
-            lock (output)
+            // Its own lock: Monitor.Wait below lets go of output's, and no test may pass before the proxy is set.
+            lock (starting)
             {
                 if (process != null)
                 {
@@ -56,9 +58,12 @@ namespace HouseClient.Tests
                 process.OutputDataReceived += (sender, e) => { lock (output) { output.Add(e.Data); } };
                 process.BeginOutputReadLine();
                 AppDomain.CurrentDomain.DomainUnload += (sender, e) => process.Kill();
-                while (Output("listening") == null)
+                lock (output)
                 {
-                    Monitor.Wait(output, 100);
+                    while (Output("listening") == null)
+                    {
+                        Monitor.Wait(output, 100);
+                    }
                 }
 
                 WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
