@@ -142,6 +142,7 @@ namespace HouseClient.Tests
         {
             Assert.Equal("900150983cd24fb0d6963f7d28e17f72", BxUtil.GetMD5("abc"));
             Assert.Matches("^[0-9a-e]{8}-[0-9a-e]{4}-[0-9a-e]{4}-[0-9a-e]{4}-[0-9a-e]{12}$", BxUtil.GetUUID());
+            Assert.NotEqual(BxUtil.GetUUID(), BxUtil.GetUUID());
             Dictionary<string, object> data = new Dictionary<string, object> { { "from", 0 }, { "images", new List<string> { "/a.jpg" } } };
             Assert.Equal("{\"from\":0,\"images\":[\"/a.jpg\"]}", BxUtil.Dictionary2Json(data));
             Assert.Equal(BxUtil.Dictionary2Json(data), BxUtil.Dictionary2JsonFormat(data));

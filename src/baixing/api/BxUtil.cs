@@ -20,15 +20,11 @@ namespace baixing.api
         /// </summary>
         public static string GetUUID()
         {
-            // Seeds Random from the clock as millisecond + minute × 1000 + hour × 10000; e.g.
-            // 10:05:00.123 gives 123 + 5000 + 100000 = 105123. It then writes 8-4-4-4-12 hex
-            // characters joined by hyphens, 36 characters in all. r.Next(0, 15) returns 0 to 14,
-            // so each character is a digit from 0 to e.
+            // Seeds Random from a new Guid, so calls in the same millisecond differ. It then writes
+            // 8-4-4-4-12 hex characters joined by hyphens, 36 characters in all. r.Next(0, 15)
+            // returns 0 to 14, so each character is a digit from 0 to e.
             StringBuilder sb = new StringBuilder();
-            int nd = DateTime.Now.Millisecond;
-            nd += DateTime.Now.Minute * 1000;
-            nd += DateTime.Now.Hour * 10000;
-            Random r = new Random(Convert.ToInt32(nd));
+            Random r = new Random(Guid.NewGuid().GetHashCode());
             int[] arrInt = new int[] { 8, 4, 4, 4, 12 };
             for (int i = 0; i < 5; i++)
             {
