@@ -550,7 +550,7 @@ namespace HouseClient
         /// </summary>
         private bool FindArea()
         {
-            string body = this.PostHelper.DownloadString(@"http://www.so-house.com/user/xq.php?key=" + this.CurrentHouseData.AreaName);
+            string body = this.PostHelper.DownloadString(@"http://www.so-house.com/user/xq.php?key=" + System.Web.HttpUtility.UrlEncode(this.CurrentHouseData.AreaName, System.Text.Encoding.GetEncoding("gb2312")));
             var html = HtmlDocument.Create(body);
 
             bool setted = false;

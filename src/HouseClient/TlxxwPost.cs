@@ -243,9 +243,9 @@ namespace HouseClient
                 // The message is taken from the first alert('...') in the reply and stays null if
                 // there is none.
                 CrawlHelper.TrySubString(success, "alert('", "'", ref msg);
-                // A code error calls the handler with false and does not call PostNext, so the
-                // item is not advanced and curPage stays filled.
-                if (success.Contains("验证码"))
+                // A code error with a waiting handler calls it with false and does not call
+                // PostNext, so the item is not advanced and curPage stays filled.
+                if (success.Contains("验证码") && InputImageCodeCallbackHandler != null)
                 {
                     InputImageCodeCallbackHandler(false, "验证码错误");
                     InputImageCodeCallbackHandler = null;

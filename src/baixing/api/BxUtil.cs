@@ -81,8 +81,8 @@ namespace baixing.api
         /// <summary>
         /// Joins the decimal values of the first two bytes with no separator (bytes 1 and 2 give
         /// 12) and looks that key up in m_FileType. A key not in the table throws
-        /// KeyNotFoundException. A file shorter than two bytes leaves a partial key, and the read
-        /// error is only written to the console.
+        /// KeyNotFoundException. A file shorter than two bytes, or any read error, is written to
+        /// the console and thrown again after the file is closed.
         /// </summary>
         public static string CheckTrueFileName(string path)
         {
@@ -124,6 +124,9 @@ namespace baixing.api
             catch (Exception e)
             {
                 Console.WriteLine(e.Message);
+                r.Close();
+                fs.Close();
+                throw;
             }
             r.Close();
             fs.Close();
