@@ -112,7 +112,7 @@ namespace HouseClient
             string token = baixing.api.User.getToken(CurrentSiteUser.UserName, CurrentSiteUser.Password);
             if (!string.IsNullOrEmpty(token))
             {
-                string t =null; 
+                string t = null;
                 if (CrawlHelper.TrySubString(token, "\"token\":\"", "\"", ref t))
                 {
                     _user = new User(t);
@@ -161,8 +161,7 @@ namespace HouseClient
                         ArrayList cts = chash["cities"] as ArrayList;
                         foreach (object hct in cts)
                         {
-                            object cthash = hct;
-                            Hashtable cityHash = cthash as Hashtable;
+                            Hashtable cityHash = hct as Hashtable;
                             if (cityHash["name"].ToString() == cityName)
                             {
                                 found = true;
@@ -180,9 +179,8 @@ namespace HouseClient
                         {
                             foreach (object hct in cts)
                             {
-                                object cthash = hct;
-                                Hashtable cityHash = cthash as Hashtable;
-                                if (cityHash["name"].ToString() == cityName || CrawlHelper.EqualsString(cityHash["englishName"].ToString(), (this.CityId)))
+                                Hashtable cityHash = hct as Hashtable;
+                                if (cityHash["name"].ToString() == cityName || CrawlHelper.EqualsString(cityHash["englishName"].ToString(), this.CityId))
                                 {
                                     cityId = cityHash["id"].ToString();
                                     this.CityId = cityHash["englishName"].ToString();

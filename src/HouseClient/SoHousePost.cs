@@ -52,7 +52,7 @@ namespace HouseClient
         private string GetErrorMessage(string body, string flag)
         {
             string result = null;
-            Openlab.Utils.Html.HtmlDocument htmlDoc = Openlab.Utils.Html.HtmlDocument.Create(body);
+            HtmlDocument htmlDoc = HtmlDocument.Create(body);
             HtmlElement eleErrorMsg = htmlDoc.GetElementById("errormsg");
             if (eleErrorMsg != null)
             {
@@ -61,13 +61,11 @@ namespace HouseClient
 
             if (string.IsNullOrEmpty(result))
             {
-                HtmlElement tmpDiv;
                 foreach (HtmlElement div in htmlDoc.GetElementsByTagName("div"))
                 {
-                    tmpDiv = div;
-                    if (tmpDiv.CssClass == "regIgnore")
+                    if (div.CssClass == "regIgnore")
                     {
-                        result = tmpDiv.Text.Trim();
+                        result = div.Text.Trim();
                         break;
                     }
                 }
@@ -109,22 +107,20 @@ namespace HouseClient
                         if (string.IsNullOrEmpty(result))
                         {
                             List<HtmlElement> divs = htmlDoc.GetElementsByTagName("div");
-                            HtmlElement tmpDiv;
                             List<HtmlElement> ps;
                             // Only the first div in the page is examined, because the loop always
                             // breaks after one pass. It uses that div's first p when there is one,
                             // otherwise its whole text with the fixed heading text removed.
                             foreach (HtmlElement div in divs)
                             {
-                                tmpDiv = div;
-                                ps = tmpDiv.GetElementsByTagName("p");
+                                ps = div.GetElementsByTagName("p");
                                 if (ps.Count > 0)
                                 {
                                     result = ps[0].Text.Trim();
                                 }
                                 else
                                 {
-                                    result = tmpDiv.Text.Trim().Replace("系统消息", "");
+                                    result = div.Text.Trim().Replace("系统消息", "");
                                 }
                                 break;
                             }
@@ -431,7 +427,7 @@ namespace HouseClient
                 }
                 curPage.SetValue("pzv", val2);
 
-                string typ1 = (this.CurrentHouseData.DataType == HouseDataType.Sale ? "出售" : "出租");
+                string typ1 = this.CurrentHouseData.DataType == HouseDataType.Sale ? "出售" : "出租";
                 string poturl2 = "http://www.so-house.com/user/tpupload.php?tpbh=&action=update&bh="
                     + id + "&ty1=" + typ1;
 

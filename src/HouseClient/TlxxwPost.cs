@@ -158,9 +158,8 @@ namespace HouseClient
                 else if (innerText.Contains("家具情况："))
                 {
                     List<HtmlElement> list = tr.GetElementsByTagName("input");
-                    string diff = "简单家具";
                     // Furniture is always given as 简单家具.
-                    curPage.SelectRadioByNextText(list[0], diff , 1);
+                    curPage.SelectRadioByNextText(list[0], "简单家具", 1);
                 }
                 else if (innerText.Contains("详细地址："))
                 {
@@ -189,7 +188,7 @@ namespace HouseClient
                     }
                     else
                     {
-                        curPage.SetFieldValue(list[0], ((int)(CurrentHouseData.Price)).ToString());
+                        curPage.SetFieldValue(list[0], ((int)CurrentHouseData.Price).ToString());
                     }
 
                 }
@@ -221,31 +220,28 @@ namespace HouseClient
             }
             string url = curPage.Form.GetAttributeString("action", string.Empty);
             url = GetContextUrl(CurUrl, url);
-            string ss = null;
-            PostHelper.PostForm(url, curPage, ref ss);
+            string reply = null;
+            PostHelper.PostForm(url, curPage, ref reply);
 
-            string success = ss;
             // A reply containing 成功 or 网站审核 counts as success; the url and ad id stay null.
-            if (success.Contains("成功") || success.Contains("网站审核"))
+            if (reply.Contains("成功") || reply.Contains("网站审核"))
             {
                 if (InputImageCodeCallbackHandler != null)
                 {
                     InputImageCodeCallbackHandler(true, string.Empty);
                     InputImageCodeCallbackHandler = null;
                 }
-                string curUrl = null;
-                string adid = null;
-                ItemPostStop(HousePostStatus.Create(true, curUrl, adid));
+                ItemPostStop(HousePostStatus.Create(true, null, null));
             }
             else
             {
                 string msg = null;
                 // The message is taken from the first alert('...') in the reply and stays null if
                 // there is none.
-                CrawlHelper.TrySubString(success, "alert('", "'", ref msg);
+                CrawlHelper.TrySubString(reply, "alert('", "'", ref msg);
                 // A code error with a waiting handler calls it with false and does not call
                 // PostNext, so the item is not advanced and curPage stays filled.
-                if (success.Contains("验证码") && InputImageCodeCallbackHandler != null)
+                if (reply.Contains("验证码") && InputImageCodeCallbackHandler != null)
                 {
                     InputImageCodeCallbackHandler(false, "验证码错误");
                     InputImageCodeCallbackHandler = null;

@@ -32,8 +32,7 @@ namespace baixing.api
         public static string getConfig()
         {
             BaixingAPI api = BaixingAPI.getInstance("");
-            string rs = api.execute("Img.getConfig", "", "");
-            return rs;
+            return api.execute("Img.getConfig", "", "");
         }
         #endregion
     }
