@@ -129,9 +129,9 @@ namespace HouseClient
                 string cats = baixing.api.Category.all();
                 Hashtable cat = JSON.JsonDecode(cats) as Hashtable;
                 ArrayList data = cat["result"] as ArrayList;
-                Hashtable moudle = data[2] as Hashtable;
-                ArrayList subCategorys = moudle["children"] as ArrayList;
-                foreach (object m in subCategorys)
+                Hashtable module = data[2] as Hashtable;
+                ArrayList subCategories = module["children"] as ArrayList;
+                foreach (object m in subCategories)
                 {
                     Hashtable mht = m as Hashtable;
                     dictCategory[mht["name"].ToString()] = mht["id"].ToString();
@@ -325,7 +325,7 @@ namespace HouseClient
             {
                 // Ad.meta describes the category's fields: each result entry has type, name and
                 // data, and the entry names become the keys of poolObjects.
-                string fieldJson = _user.GetFiels(cat);
+                string fieldJson = _user.GetFields(cat);
                 Hashtable fields = JSON.JsonDecode(fieldJson) as Hashtable;
 
                 if (fields != null)
@@ -382,25 +382,23 @@ namespace HouseClient
                     // every image.
                     string iconfig = baixing.api.Img.getConfig();
                     Hashtable imgconfig = JSON.JsonDecode(iconfig) as Hashtable;
-                    Hashtable imgid = imgconfig["result"] as Hashtable;
-                    string postUrl = imgid["server"].ToString();
-                    string fileKey = imgid["fileKey"].ToString();
-                    Hashtable hparams = imgid["params"] as Hashtable;
+                    Hashtable imgResult = imgconfig["result"] as Hashtable;
+                    string postUrl = imgResult["server"].ToString();
+                    string fileKey = imgResult["fileKey"].ToString();
+                    Hashtable hparams = imgResult["params"] as Hashtable;
                     Dictionary<string, string> keyValues = new Dictionary<string, string>();
                     foreach (object hk in hparams.Keys)
                     {
                         keyValues[hk.ToString()] = hparams[hk.ToString()].ToString();
                     }
 
-                    // imgid is reused as the loop variable here; the upload settings were already
-                    // copied out above.
                     ArrayList list = fields["result"] as ArrayList;
                     foreach (object o in list)
                     {
-                        imgid = o as Hashtable;
-                        string type = imgid["type"].ToString();
-                        string name = imgid["name"].ToString();
-                        object data = imgid["data"];
+                        Hashtable field = o as Hashtable;
+                        string type = field["type"].ToString();
+                        string name = field["name"].ToString();
+                        object data = field["data"];
                         switch (type)
                         {
                             // In SelectDropDown the fourth argument is the fallback option index.
@@ -421,7 +419,7 @@ namespace HouseClient
                                     // as the list of every option whose label matches.
                                     List<string> ty = new List<string>();
                                     ty.Add(CurrentHouseData.SubTypeName + (CurrentHouseData.DataType == HouseDataType.Sell ? "出售" : "出租"));
-                                    SelectCheckboxs(ty, data, 1, name, poolObjects);
+                                    SelectCheckboxes(ty, data, 1, name, poolObjects);
                                 }
                                 else if (name == "分类")
                                 {
@@ -495,14 +493,14 @@ namespace HouseClient
 
                     // Only the first five images are uploaded. An upload whose reply lacks the url
                     // pattern is skipped, so images can hold fewer entries than were uploaded.
-                    List<HouseImage> _newImages = CurrentHouseData.AllImages;
-                    if (_newImages.Count > 5)
+                    List<HouseImage> newImages = CurrentHouseData.AllImages;
+                    if (newImages.Count > 5)
                     {
-                        _newImages = _newImages.GetRange(0, 5);
+                        newImages = newImages.GetRange(0, 5);
                     }
-                    foreach (HouseImage ss in _newImages)
+                    foreach (HouseImage image in newImages)
                     {
-                        string re = base.UploadImage(ss, keyValues, null, postUrl, postUrl, fileKey, "image/jpeg");
+                        string re = base.UploadImage(image, keyValues, null, postUrl, postUrl, fileKey, "image/jpeg");
                         string res = null;
                         // The url value is cut out of the raw reply text rather than decoded as
                         // JSON.
@@ -527,9 +525,9 @@ namespace HouseClient
                         try
                         {
                             Hashtable returnHash = JSON.JsonDecode(result) as Hashtable;
-                            Hashtable data1 = returnHash["result"] as Hashtable;
-                            string curUrl = data1["link"].ToString();
-                            string adid = data1["id"].ToString();
+                            Hashtable adResult = returnHash["result"] as Hashtable;
+                            string curUrl = adResult["link"].ToString();
+                            string adid = adResult["id"].ToString();
 
                             // Blocks the posting thread for 60 seconds before success is reported.
                             Thread.Sleep(60000);
@@ -537,7 +535,7 @@ namespace HouseClient
                         }
                         catch(Exception e1)
                         {
-                            LogManager.Error("PostHouseDatat", e1, result);
+                            LogManager.Error("PostHouseData", e1, result);
                             string m = string.Empty;
                             if (!CrawlHelper.TrySubString(result, "message\":\"", "\"", ref m))
                             {
@@ -566,7 +564,7 @@ namespace HouseClient
         /// Collects the value of every option whose label matches any entry of vals. An option
         /// matched by two entries is added twice, and no match stores an empty list.
         /// </summary>
-        private void SelectCheckboxs(List<string> vals, object data, int defIndex, string name, Dictionary<string, object> values)
+        private void SelectCheckboxes(List<string> vals, object data, int defIndex, string name, Dictionary<string, object> values)
         {
             ArrayList list = data as ArrayList;
             List<string> strs = new List<string>();

@@ -13,7 +13,7 @@ namespace HouseClient
       
         public static readonly string GetXiaoquUrl = "http://admin.mysupa.com/script/util/call/plaincall/ajaxComm.getAutoCompleteList.dwr";
 
-        public static readonly string SupaUplaodImageUrl = "http://admin.mysupa.com/propertyNew/uploadPic2.do?type={0}&journalId=0";
-        public static readonly string SupaUplaodBigImageUrl = "http://admin.mysupa.com/propertyNew/compressPic.do?title={0}&flag=1&path={1}";
+        public static readonly string SupaUploadImageUrl = "http://admin.mysupa.com/propertyNew/uploadPic2.do?type={0}&journalId=0";
+        public static readonly string SupaUploadBigImageUrl = "http://admin.mysupa.com/propertyNew/compressPic.do?title={0}&flag=1&path={1}";
     }
 }

@@ -401,35 +401,35 @@ namespace HouseClient
                 // The tsv hidden field is a list wrapped in xcf markers: "xcf9xcf" when
                 // IsOverFiveYear is set, otherwise just "xcf".
                 string tsv = this.CurrentHouseData.IsOverFiveYear ? "9" : "";
-                string val = "xcf";
+                string tsvValue = "xcf";
                 if (!string.IsNullOrEmpty(tsv))
                 {
-                    val += tsv + "xcf";
+                    tsvValue += tsv + "xcf";
                 }
 
                 // Both hidden fields are removed before being set so that each is posted once with
                 // the built value.
                 curPage.Remove("tsv");
                 curPage.Remove("pzv");
-                curPage.SetValue("tsv", val);
+                curPage.SetValue("tsv", tsvValue);
                 var fd = curPage.GetFieldByName("Cpz");
                 // Marks the Cpz checkboxes from RentData.HouseHave through the first Cpz field.
                 // The loop below then joins every checked value in the same marker format, so
                 // checked values a and b give "xcfaxcfbxcf".
                 curPage.SelectedCheckboxByNextText(fd.Ele, this.CurrentHouseData.RentData.HouseHave, false);
-                string val2 = "xcf";
+                string pzvValue = "xcf";
                 foreach (var item in curPage.GetFieldsByName("Cpz"))
                 {
                     if (item.Checked)
                     {
-                        val2 += item.FieldValue + "xcf";
+                        pzvValue += item.FieldValue + "xcf";
                     }
                 }
-                curPage.SetValue("pzv", val2);
+                curPage.SetValue("pzv", pzvValue);
 
-                string typ1 = this.CurrentHouseData.DataType == HouseDataType.Sale ? "出售" : "出租";
-                string poturl2 = "http://www.so-house.com/user/tpupload.php?tpbh=&action=update&bh="
-                    + id + "&ty1=" + typ1;
+                string dealType = this.CurrentHouseData.DataType == HouseDataType.Sale ? "出售" : "出租";
+                string uploadUrl = "http://www.so-house.com/user/tpupload.php?tpbh=&action=update&bh="
+                    + id + "&ty1=" + dealType;
 
                 // At most the first six photos are sent; for example, nine images upload only the
                 // first six, as inp1 to inp6.
@@ -446,7 +446,7 @@ namespace HouseClient
                     // Each photo is posted separately to this listing's upload address before the
                     // form is submitted. The file field is named inp plus the photo's 1-based
                     // position, and jvs is set to upload.
-                    string rtnUrl = this.UploadImage(img, submitkey, null, poturl2,
+                    string rtnUrl = this.UploadImage(img, submitkey, null, uploadUrl,
                         this.CurUrl, "inp" + index.ToString(), "image/jpeg");
                     index++;
                 }
@@ -549,7 +549,7 @@ namespace HouseClient
             string body = this.PostHelper.DownloadString(@"http://www.so-house.com/user/xq.php?key=" + System.Web.HttpUtility.UrlEncode(this.CurrentHouseData.AreaName, System.Text.Encoding.GetEncoding("gb2312")));
             var html = HtmlDocument.Create(body);
 
-            bool setted = false;
+            bool matched = false;
             string onClick, key;
             string[] sArr;
             foreach (HtmlElement ele in html.GetElementsByTagName("div"))
@@ -569,7 +569,7 @@ namespace HouseClient
                     sArr = key.Replace("'", "").Split(new char[] { ',' }, 4);
                     if (sArr[0] == this.CurrentHouseData.AreaName)
                     {
-                        setted = true;
+                        matched = true;
                         this.curPage.SetValue("area1", sArr[1]);
                         this.curPage.SetValue("area2", sArr[2]);
                         this.curPage.SetValue("tfadd", sArr[3]);
@@ -578,18 +578,18 @@ namespace HouseClient
                 }
             }
 
-            if (!setted)
+            if (!matched)
             {
-                var eleArea2 = this.curPage.GetFieldByName("area1");
-                this.curPage.SetSelectByText(eleArea2.Ele, this.CurrentHouseData.Wymc, 0);
-                if (eleArea2.FieldValue == "213")
+                var eleArea1 = this.curPage.GetFieldByName("area1");
+                this.curPage.SetSelectByText(eleArea1.Ele, this.CurrentHouseData.Wymc, 0);
+                if (eleArea1.FieldValue == "213")
                 {
                     this.curPage.SetValue("area2", "214");
                 }
                 this.curPage.SetValue("tfadd", this.CurrentHouseData.Address);
             }
 
-            return setted;
+            return matched;
         }
 
     }

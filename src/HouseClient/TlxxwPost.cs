@@ -44,7 +44,7 @@ namespace HouseClient
         /// posted into the same page.
         /// </summary>
         HousePostWebPage curPage = null;
-        #region protected void ProcessPostData()
+        #region Posting
         public override Image ReGetImageCode()
         {
             string checkCodeUrl = @"http://www.tlxxw.com/inc/checkcode.asp";
@@ -138,22 +138,22 @@ namespace HouseClient
                 else if (innerText.Contains("装修情况："))
                 {
                     List<HtmlElement> list = tr.GetElementsByTagName("input");
-                    string diff = CurrentHouseData.ShortGanjiFitmentType;
+                    string fitment = CurrentHouseData.ShortGanjiFitmentType;
                     // Maps the short fitment codes to the site's labels; any other value is passed
                     // through unchanged.
-                    switch (diff)
+                    switch (fitment)
                     {
                         case "毛":
-                            diff = "没有";
+                            fitment = "没有";
                             break;
                         case "中":
-                            diff = "简单";
+                            fitment = "简单";
                             break;
                         case "精":
-                            diff = "豪华";
+                            fitment = "豪华";
                             break;
                     }
-                    curPage.SelectRadioByNextText(list[0], diff, 0);
+                    curPage.SelectRadioByNextText(list[0], fitment, 0);
                 }
                 else if (innerText.Contains("家具情况："))
                 {

@@ -25,20 +25,20 @@ namespace baixing.api
             // returns 0 to 14, so each character is a digit from 0 to e.
             StringBuilder sb = new StringBuilder();
             Random r = new Random(Guid.NewGuid().GetHashCode());
-            int[] arrInt = new int[] { 8, 4, 4, 4, 12 };
+            int[] groupLengths = new int[] { 8, 4, 4, 4, 12 };
             for (int i = 0; i < 5; i++)
             {
                 //每段个字符串
-                StringBuilder sb1 = new StringBuilder();
-                for (int j = 1; j <= arrInt[i]; j++)
+                StringBuilder group = new StringBuilder();
+                for (int j = 1; j <= groupLengths[i]; j++)
                 {
-                    sb1.Append(Convert.ToString(r.Next(0, 15), 16));
+                    group.Append(Convert.ToString(r.Next(0, 15), 16));
                 }
                 if (i > 0)
                 {
                     sb.Append("-");
                 }
-                sb.Append(sb1);
+                sb.Append(group);
             }
             return sb.ToString();
         }
@@ -53,16 +53,16 @@ namespace baixing.api
             MD5 md5 = new MD5CryptoServiceProvider();
             byte[] fromData = Encoding.UTF8.GetBytes(myString);
             byte[] targetData = md5.ComputeHash(fromData);
-            string byte2String = null;
+            string hex = null;
 
             for (int i = 0; i < targetData.Length; i++)
             {
                 if (targetData[i] < 16)
-                    byte2String += "0";
-                byte2String += targetData[i].ToString("x");
+                    hex += "0";
+                hex += targetData[i].ToString("x");
             }
 
-            return byte2String;
+            return hex;
         }
 
         public static string Dictionary2Json(Dictionary<string, object> data)
@@ -80,33 +80,33 @@ namespace baixing.api
 
         /// <summary>
         /// Joins the decimal values of the first two bytes with no separator (bytes 1 and 2 give
-        /// 12) and looks that key up in m_FileType. A key not in the table throws
+        /// 12) and looks that key up in fileTypes. A key not in the table throws
         /// KeyNotFoundException. A file shorter than two bytes, or any read error, is written to
         /// the console and thrown again after the file is closed.
         /// </summary>
         public static string CheckTrueFileName(string path)
         {
-            Dictionary<string, string> m_FileType = new Dictionary<string, string>();
-            m_FileType.Add("255216", "JPG");
-            m_FileType.Add("7173", "GIF");
-            m_FileType.Add("6677", "BMP");
-            m_FileType.Add("13780", "PNG");
-            m_FileType.Add("8297", "RAR");
-            m_FileType.Add("8075", "ZIP");
-            m_FileType.Add("6063", "XML");
-            m_FileType.Add("6033", "HTML");
-            m_FileType.Add("239187", "ASPX");
-            m_FileType.Add("117115", "CS");
-            m_FileType.Add("119105", "JS");
-            m_FileType.Add("210187", "TXT");
-            m_FileType.Add("64101", "BAT");
-            m_FileType.Add("10056", "BTSEED");
-            m_FileType.Add("5666", "PSD");
-            m_FileType.Add("3780", "PDF");
-            m_FileType.Add("7384", "CHM");
-            m_FileType.Add("70105", "LOG");
-            m_FileType.Add("8269", "REG");
-            m_FileType.Add("6395", "HLP");
+            Dictionary<string, string> fileTypes = new Dictionary<string, string>();
+            fileTypes.Add("255216", "JPG");
+            fileTypes.Add("7173", "GIF");
+            fileTypes.Add("6677", "BMP");
+            fileTypes.Add("13780", "PNG");
+            fileTypes.Add("8297", "RAR");
+            fileTypes.Add("8075", "ZIP");
+            fileTypes.Add("6063", "XML");
+            fileTypes.Add("6033", "HTML");
+            fileTypes.Add("239187", "ASPX");
+            fileTypes.Add("117115", "CS");
+            fileTypes.Add("119105", "JS");
+            fileTypes.Add("210187", "TXT");
+            fileTypes.Add("64101", "BAT");
+            fileTypes.Add("10056", "BTSEED");
+            fileTypes.Add("5666", "PSD");
+            fileTypes.Add("3780", "PDF");
+            fileTypes.Add("7384", "CHM");
+            fileTypes.Add("70105", "LOG");
+            fileTypes.Add("8269", "REG");
+            fileTypes.Add("6395", "HLP");
 
             // The file is opened read-only, and both reader and stream are closed before the
             // lookup.
@@ -130,7 +130,7 @@ namespace baixing.api
             }
             r.Close();
             fs.Close();
-            return m_FileType[fileclass];
+            return fileTypes[fileclass];
         }
     }
 }

@@ -80,7 +80,7 @@ namespace baixing.api
         /// <summary>
         /// Asks Ad.meta for the field list of a category key.
         /// </summary>
-        public string GetFiels(string catId)
+        public string GetFields(string catId)
         {
             BaixingAPI client = BaixingAPI.getInstance("");
             Dictionary<string, object> data = new Dictionary<string, object>() { { "categoryId", catId }};
